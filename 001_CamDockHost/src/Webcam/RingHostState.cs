@@ -1,0 +1,6 @@
+namespace CamDock.Host.Webcam;
+
+/// <summary>
+/// None means no state has been set yet.
+/// </summary>
+public enum RingHostState { None, Live, Paused, Reconnecting, Waiting }
