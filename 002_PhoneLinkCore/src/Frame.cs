@@ -1,14 +1,5 @@
 namespace PhoneLink.Core;
 
-/// <summary>Channels multiplex capabilities over one TLS connection.</summary>
-public static class Channels
-{
-    /// <summary>
-    /// Channel numbering is part of the wire contract with the phone.
-    /// </summary>
-    public const byte Control = 0x00;
-}
-
 public static class MessageTypes
 {
     // 0x00..0x0F — Control channel

@@ -196,11 +196,11 @@ public sealed class LinkConnection : IAsyncDisposable
     }
 
     /// <summary>
-    /// Messages are JSON objects whose string property "t" names the message kind; anything else
+    /// Messages are JSON objects whose string property "type" names the message kind; anything else
     /// yields null.
     /// </summary>
     public static string? TypeOf(JsonElement e) =>
-        e.ValueKind == JsonValueKind.Object && e.TryGetProperty("t", out var t) && t.ValueKind == JsonValueKind.String
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty("type", out var t) && t.ValueKind == JsonValueKind.String
             ? t.GetString()
             : null;
 

@@ -96,7 +96,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
             try
             {
                 _mdns = new MdnsAdvertiser();
-                _mdns.Start(_o.PcName, Port, new()
+                _mdns.Start(_o.PcName, Port, new Dictionary<string, string>
                 {
                     ["id"] = _o.Identity.ShortId,
                     ["name"] = _o.PcName,
