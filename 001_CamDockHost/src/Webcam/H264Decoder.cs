@@ -45,6 +45,22 @@ public sealed class H264Decoder : IDisposable
     }
 
     /// <summary>
+    /// Decodes one access unit; <paramref name="onFrame"/> runs during the call for each picture
+    /// it yields. Returns the native HRESULT.
+    /// </summary>
+    public unsafe int Decode(ReadOnlySpan<byte> annexB, long ptsMicros, bool keyframe, FrameHandler onFrame)
+    {
+        _current = onFrame;
+        try
+        {
+            fixed (byte* p = annexB)
+                return NativeMethods.CD_DecoderDecode(_handle, p, annexB.Length, ptsMicros, keyframe ? 1 : 0,
+                    &OnFrame, GCHandle.ToIntPtr(_self));
+        }
+        finally { _current = null; }
+    }
+
+    /// <summary>
     /// Exceptions must not escape an UnmanagedCallersOnly method into native code, so the body
     /// catches and logs all of them.
     /// </summary>
