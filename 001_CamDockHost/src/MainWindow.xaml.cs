@@ -72,7 +72,7 @@ namespace CamDock.Host
         {
             _pair.OnPairingFinished(r);
             // Moves on to Live only if the user is still on Pair.
-            if (r.Outcome == PairingOutcome.Success && Current == AppScreen.Pair) Navigate(AppScreen.Live);
+            if (r.Outcome == PairingOutcome.Paired && Current == AppScreen.Pair) Navigate(AppScreen.Live);
         }
 
         public void RefreshCurrent()

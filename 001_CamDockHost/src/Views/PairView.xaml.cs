@@ -46,9 +46,9 @@ public partial class PairView : UserControl
         _request = null;
         _status = r.Outcome switch
         {
-            PairingOutcome.Accepted => L.Format("Pair_Done", r.DeviceName),
-            PairingOutcome.FingerprintMismatch => L.Get("Pair_Mismatch"),
-            PairingOutcome.Cancelled => null,
+            PairingOutcome.Paired => L.Format("Pair_Done", r.DeviceName),
+            PairingOutcome.CancelledByPhone => L.Get("Pair_Mismatch"),
+            PairingOutcome.CancelledOnPc => null,
             _ => L.Get("Pair_Rejected"),
         };
         Refresh();
