@@ -57,4 +57,22 @@ public class CoreTests
         foreach (byte[] bad in new[] { frame[..3], frame[..^1], oversize })
             await Assert.ThrowsAsync<FramingException>(async () => await FrameCodec.ReadAsync(new MemoryStream(bad), default));
     }
+
+    [Fact]
+    public void VideoFramePayload_RoundTrips_AndAShortOneThrows()
+    {
+        var (pts, key, unit) = FrameCodec.ParseVideoFrame(FrameCodec.VideoFramePayload(123_456, true, [0, 0, 1, 0x65]));
+        Assert.Equal((123_456UL, true), (pts, key));
+        Assert.Equal([0, 0, 1, 0x65], unit.ToArray());
+        Assert.Throws<FramingException>(() => FrameCodec.ParseVideoFrame(new byte[8]));
+    }
+
+    [Fact]
+    public void Firewall_RuleCommands_OpenThePortRangeAndMdnsForTheProgram()
+    {
+        var commands = FirewallHelper.BuildAddRuleCommands("CamDock", @"C:\Apps\CamDock.Host.exe");
+        Assert.Equal("advfirewall firewall delete rule name=\"CamDock (PhoneLink)\"", commands[0]);
+        Assert.Contains("program=\"C:\\Apps\\CamDock.Host.exe\" protocol=TCP localport=47600-47609 profile=private", commands[1]);
+        Assert.Contains("protocol=UDP localport=5353", commands[2]);
+    }
 }

@@ -176,6 +176,19 @@ public class HostTests
         Assert.False(pins.IsPinned(id.Fingerprint));
     }
 
+    [Fact]
+    public async Task SilentLink_IsDropped()
+    {
+        var id = DeviceIdentity.CreateEphemeral("Phone");
+        await using var host = await StartHostAsync(Pinned(id: id));
+        var gone = new TaskCompletionSource<PeerContext>();
+        host.PeerDisconnected += p => gone.TrySetResult(p);
+        await using var phone = await ConnectAsync(host, id);
+        await phone.HelloAsync(paired: true); // then reads nothing, so no pong comes back
+        await gone.Task.WaitAsync(Timeout(12));
+        Assert.Empty(host.Peers);
+    }
+
     [Theory]
     [InlineData(2, null)]
     [InlineData(1, "c2hvcnQ")]
