@@ -33,13 +33,6 @@ public class HostTests
         public void OnPeerDisconnected(PeerContext peer) { }
     }
 
-    static PinStore Pinned(TestPhone? phone = null, DeviceIdentity? id = null)
-    {
-        var pins = new PinStore(null!);
-        pins.Pin(new PinnedDevice { Fingerprint = (id ?? phone!.Identity).Fingerprint, Name = "Pixel" });
-        return pins;
-    }
-
     [Fact]
     public async Task Start_TakesFirstFreePortOfTheRange_AndThrowsWhenNoneIsFree()
     {
@@ -151,7 +144,7 @@ public class HostTests
     public async Task PinnedPhone_SkipsPairing_ReachesItsModule_AndUnpairDropsIt()
     {
         var id = DeviceIdentity.CreateEphemeral("Phone");
-        var pins = Pinned(id: id);
+        var pins = Pinned(id);
         var module = new RecordingModule();
         await using var host = await StartHostAsync(pins, [module]);
         var gone = new TaskCompletionSource<PeerContext>();
@@ -180,7 +173,7 @@ public class HostTests
     public async Task SilentLink_IsDropped()
     {
         var id = DeviceIdentity.CreateEphemeral("Phone");
-        await using var host = await StartHostAsync(Pinned(id: id));
+        await using var host = await StartHostAsync(Pinned(id));
         var gone = new TaskCompletionSource<PeerContext>();
         host.PeerDisconnected += p => gone.TrySetResult(p);
         await using var phone = await ConnectAsync(host, id);
@@ -195,7 +188,7 @@ public class HostTests
     public async Task Hello_WithOtherProtoOrBadNonce_GetsNoReply(int proto, string? nonce)
     {
         var id = DeviceIdentity.CreateEphemeral("Phone");
-        await using var host = await StartHostAsync(Pinned(id: id));
+        await using var host = await StartHostAsync(Pinned(id));
         await using var phone = await ConnectAsync(host, id);
         Assert.Null(await phone.HelloAsync(paired: true, proto, nonce));
         Assert.Empty(host.Peers);
@@ -206,7 +199,7 @@ public class HostTests
     {
         var id = DeviceIdentity.CreateEphemeral("Phone");
         var module = new RecordingModule();
-        await using var host = await StartHostAsync(Pinned(id: id), [module]);
+        await using var host = await StartHostAsync(Pinned(id), [module]);
         await using var phone = await ConnectAsync(host, id);
         await phone.HelloAsync(paired: true, caps: "cap");
         _ = phone.ReadJsonAsync();

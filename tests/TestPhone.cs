@@ -65,6 +65,14 @@ sealed class TestPhone : IAsyncDisposable
         return port;
     }
 
+    /// <summary>An in-memory pin store that already trusts <paramref name="phone"/>.</summary>
+    public static PinStore Pinned(DeviceIdentity phone)
+    {
+        var pins = new PinStore(null!);
+        pins.Pin(new PinnedDevice { Fingerprint = phone.Fingerprint, Name = "Pixel" });
+        return pins;
+    }
+
     public static async Task<PhoneLinkHost> StartHostAsync(PinStore pins, IPhoneLinkModule[]? modules = null,
         TimeSpan? pairingTimeout = null)
     {

@@ -13,11 +13,9 @@ public class WebcamTests
     static async Task<(PhoneLinkHost Host, WebcamModule Webcam, TestPhone Phone, JsonElement Reply, FrameRingWriter Ring)> LinkAsync(MicStream? mic = null)
     {
         var id = DeviceIdentity.CreateEphemeral("Phone");
-        var pins = new PinStore(null!);
-        pins.Pin(new PinnedDevice { Fingerprint = id.Fingerprint });
         var ring = new FrameRingWriter();
         var webcam = new WebcamModule(ring) { Mic = mic };
-        var host = await StartHostAsync(pins, [webcam]);
+        var host = await StartHostAsync(Pinned(id), [webcam]);
         var phone = await ConnectAsync(host, id);
         var reply = (await phone.HelloAsync(paired: true))!.Value;
         await Until(() => host.Peers.Count == 1, "the phone's session");
