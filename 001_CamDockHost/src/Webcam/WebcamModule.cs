@@ -92,9 +92,12 @@ public sealed class WebcamModule : IPhoneLinkModule, IPhoneLinkMessageHandler, I
         _peers.TryRemove(peer.Id, out _);
         _states.TryRemove(peer.Id, out _);
         // When the active phone leaves, a live phone is preferred over any other, and the slot is
-        // null if none remain.
+        // null if none remain. The next phone has not been Live in the ring yet.
         if (_active?.Id == peer.Id)
+        {
             _active = PickNextActive();
+            _wasLive = false;
+        }
         UpdateRingState();
         Changed?.Invoke();
     }
@@ -324,7 +327,7 @@ public sealed class WebcamModule : IPhoneLinkModule, IPhoneLinkMessageHandler, I
               : _wasLive && st?.State != "stopped" ? RingHostState.Mirroring
               : RingHostState.Idle;
         // Mirroring is reachable only after the active camera has been Live once, and it ends only
-        // on an explicit "stopped", so a pause or a stall keeps it.
+        // on an explicit "stopped" or when that camera leaves, so a pause or a stall keeps it.
         if (s == RingHostState.Live) _wasLive = true;
         else if (st?.State == "stopped") _wasLive = false;   // explicit stop, not a pause
         if (_ring.State != s)
