@@ -125,6 +125,7 @@ namespace CamDock.Host
             {
                 var h = bmp.GetHicon();
                 Icon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(h, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                TrayIcon.DestroyIcon(h);   // the bitmap source holds its own copy
             }
             var h2 = new System.Windows.Interop.WindowInteropHelper(this).Handle;
             // There is no handle before OnSourceInitialized. A theme change before then only

@@ -63,5 +63,5 @@ public sealed class TrayIcon : IDisposable
     }
 
     [DllImport("user32.dll")]
-    private static extern bool DestroyIcon(IntPtr handle);
+    internal static extern bool DestroyIcon(IntPtr handle);
 }
