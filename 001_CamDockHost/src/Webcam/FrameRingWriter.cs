@@ -114,7 +114,10 @@ public sealed partial class FrameRingWriter : IDisposable
             try
             {
                 var f = MemoryMappedFile.OpenExisting(ring, MemoryMappedFileRights.ReadWrite);
-                var v = f.CreateViewAccessor(0, TotalBytes, MemoryMappedFileAccess.ReadWrite);
+                MemoryMappedViewAccessor v;
+                // A section too small for the whole ring fails here; the opened section is released.
+                try { v = f.CreateViewAccessor(0, TotalBytes, MemoryMappedFileAccess.ReadWrite); }
+                catch { f.Dispose(); throw; }
                 byte* p = null; v.SafeMemoryMappedViewHandle.AcquirePointer(ref p);
                 // The pointer from AcquirePointer points at the start of the mapping, so the view
                 // offset is added to reach byte 0 of the requested range.
