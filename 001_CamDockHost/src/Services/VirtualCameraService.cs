@@ -95,11 +95,14 @@ public sealed class VirtualCameraService : IDisposable
     {
         // Does nothing when no camera is held, so repeated calls are harmless.
         if (_vcam == IntPtr.Zero) return;
-        // A failed remove is only logged; the handle is still destroyed and cleared afterwards.
-        try { NativeMethods.CD_VCamRemove(_vcam); } catch (Exception e) { PhoneLinkLog.Error("vcam remove", e); }
+        // A failed remove is logged and a failing HRESULT reported as Failed; the handle is still
+        // destroyed and cleared afterwards.
+        int hr = 0;
+        try { hr = NativeMethods.CD_VCamRemove(_vcam); } catch (Exception e) { PhoneLinkLog.Error("vcam remove", e); }
+        if (hr < 0) { LastError = hr; PhoneLinkLog.Warn($"vcam remove: 0x{hr:X8}"); }
         NativeMethods.CD_VCamDestroy(_vcam);
         _vcam = IntPtr.Zero;
-        Set(CameraStatus.NotAdded);
+        Set(hr >= 0 ? CameraStatus.NotAdded : CameraStatus.Failed);
     }
 
     private CameraStatus Set(CameraStatus s) { Status = s; StatusChanged?.Invoke(s); return s; }
