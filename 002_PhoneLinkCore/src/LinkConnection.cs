@@ -73,10 +73,10 @@ public sealed class LinkConnection : IAsyncDisposable
             }
             await _ssl.FlushAsync(ct).ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is IOException or ObjectDisposedException or SocketException)
+        catch (Exception ex) when (ex is IOException and not FramingException or ObjectDisposedException or SocketException)
         {
             // Any transport failure closes the whole link, so later senders fail fast via
-            // IsClosed.
+            // IsClosed. A payload over the cap fails before anything is written and leaves it open.
             Abort();
             throw new IOException("Send failed", ex);
         }
