@@ -28,7 +28,8 @@ public sealed class MdnsAdvertiser : IDisposable
         string safe = new string(instanceName.Select(c =>
             char.IsLetterOrDigit(c) || c == '-' ? c : '-').ToArray()).Trim('-');
         if (safe.Length == 0) safe = "PhoneLink";   // a card with no name helps nobody
-        if (safe.Length > 63) safe = safe[..63];    // an mDNS label holds at most 63 bytes
+        // An mDNS label holds at most 63 bytes of UTF-8, and a letter may take several.
+        while (System.Text.Encoding.UTF8.GetByteCount(safe) > 63) safe = safe[..^1];
         var addresses = PairingInvite.ReachableLocalAddresses();
         _profile = new ServiceProfile(safe, ServiceType, (ushort)port,
             addresses.Count > 0 ? addresses : null);
