@@ -87,7 +87,7 @@ public sealed class LinkConnection : IAsyncDisposable
     }
 
     public Task SendJsonAsync(object message, byte channel = Channels.Control, CancellationToken ct = default) =>
-        SendAsync(channel, MessageTypes.Json, JsonSerializer.SerializeToUtf8Bytes(message, message.GetType(), JsonOptions), ct);
+        SendAsync(channel, FrameType.Json, JsonSerializer.SerializeToUtf8Bytes(message, message.GetType(), JsonOptions), ct);
 
     /// <summary>
     /// Low-level read without any automatic handling.
@@ -122,16 +122,16 @@ public sealed class LinkConnection : IAsyncDisposable
             var frame = await ReadRawAsync(ct).ConfigureAwait(false);
             if (frame is null) return null;
 
-            if (frame.Value.Type == MessageTypes.Ping)
+            if (frame.Value.Type == FrameType.Ping)
             {
                 // The Pong echoes the peer's payload unchanged, letting the peer measure its own
                 // round trip.
-                try { await SendAsync(frame.Value.Channel, MessageTypes.Pong, frame.Value.Payload, ct).ConfigureAwait(false); }
+                try { await SendAsync(frame.Value.Channel, FrameType.Pong, frame.Value.Payload, ct).ConfigureAwait(false); }
                 catch (IOException) { return null; }
                 continue;
             }
 
-            if (frame.Value.Type == MessageTypes.Pong)
+            if (frame.Value.Type == FrameType.Pong)
             {
                 if (frame.Value.Payload.Length == 8)
                 {
@@ -155,7 +155,7 @@ public sealed class LinkConnection : IAsyncDisposable
         {
             while (!ct.IsCancellationRequested && !IsClosed)
             {
-                await SendAsync(Channels.Control, MessageTypes.Ping, FrameCodec.PingPayload(NowMicros), ct)
+                await SendAsync(Channels.Control, FrameType.Ping, FrameCodec.PingPayload(NowMicros), ct)
                     .ConfigureAwait(false);
                 // With a 2 s interval and 6 s limit, about three pings go unanswered before the
                 // link is declared lost.
