@@ -221,7 +221,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
             }
             // Only a JSON frame on channel 0 decides the connection kind: "hello" for control,
             // "open" for a data channel.
-            if (first is not { Channel: 0, Type: FrameType.Json }) { PhoneLinkLog.Warn($"Bad first frame from {remote}"); return; }
+            if (first is not { Channel: Channels.Control, Type: FrameType.Json }) { PhoneLinkLog.Warn($"Bad first frame from {remote}"); return; }
             var msg = LinkConnection.ParseJson(first.Value.Payload);
             switch (LinkConnection.TypeOf(msg))
             {
@@ -275,7 +275,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
             caps,
             nonce = Base64Url.Encode(pcNonce),
             paired,
-        }, 0, ct).ConfigureAwait(false);
+        }, Channels.Control, ct).ConfigureAwait(false);
 
         using var linkCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // The keep-alive is tied to linkCts, so cancelling the link also stops it.
@@ -402,7 +402,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
                 if (read is null)
                     return await Finish(PairingOutcome.Disconnected, null).ConfigureAwait(false);
                 // Non-JSON frames and frames on other channels are ignored during pairing.
-                if (read is not { Type: FrameType.Json, Channel: 0 } f)
+                if (read is not { Type: FrameType.Json, Channel: Channels.Control } f)
                     continue;
 
                 JsonElement m;
@@ -460,9 +460,9 @@ public sealed class PhoneLinkHost : IAsyncDisposable
 
         // "webcam.video" always uses stream 1. Otherwise the phone's "id" is used, or 2 when it is
         // absent. An int beyond 0 to 255 is truncated by the cast to byte.
-        byte streamId = ch == "webcam.video" ? (byte)1
+        byte streamId = ch == "webcam.video" ? Channels.WebcamVideo
             : open.TryGetProperty("id", out var idv) && idv.ValueKind == JsonValueKind.Number ? (byte)idv.GetInt32()
-            : (byte)2;
+            : Channels.WebcamAudio;
         LinkChannel channel = new(peer, conn, ch, session, streamId);
         peer.AddChannel(channel);
         // The channel also ends when its peer's control session ends.
