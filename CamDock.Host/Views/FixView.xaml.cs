@@ -59,7 +59,7 @@ public partial class FixView : UserControl
         // A peer reached over Wi-Fi shows that traffic already gets through, so the firewall
         // passes without the rule lookup. If neither that nor a finished lookup decides it, the
         // row stays Unknown.
-        var walled = wifi || _firewallOk == true ? Check.Pass
+        var firewall = wifi || _firewallOk == true ? Check.Pass
             : _firewallOk == false ? Check.Fail : Check.Unknown;
         var picture = mod.PictureFlowing ? Check.Pass
             : phone?.State == "live" ? Check.Fail : Check.Unknown;
@@ -71,7 +71,7 @@ public partial class FixView : UserControl
             (camera,    L.Get("Fix_Camera"),   L.Get("Fix_OpenPhone"), null),
             (phoneSeen, L.Get("Fix_Wifi"),     L.Get("Fix_UseUsb"),
                 () => _win.Navigate(AppScreen.Pair)),
-            (walled,    L.Get(walled == Check.Fail ? "Fix_FirewallBad" : "Fix_FirewallOk"),
+            (firewall,  L.Get(firewall == Check.Fail ? "Fix_FirewallBad" : "Fix_FirewallOk"),
                             L.Get("Fix_Allow"), AllowFirewall),
             (picture,   L.Get("Fix_Picture"),  L.Get("Fix_UseUsb"),
                 () => _win.Navigate(AppScreen.Pair)),

@@ -88,7 +88,7 @@ public sealed class MicStream : IDisposable
         if (pcm.Length == 0 || pcm.Length > MaxBytes) return;
         // Changed fires only when audio starts again after more than a second of silence, not on
         // every push.
-        bool wasQuiet = Receiving;
+        bool wasReceiving = Receiving;
         Interlocked.Exchange(ref _lastPushMs, _clock.ElapsedMilliseconds);
         lock (_gate)
         {
@@ -106,7 +106,7 @@ public sealed class MicStream : IDisposable
             // buffer refill to the target before playback resumes.
             if (_len >= TargetBytes) _primed = true;
         }
-        if (!wasQuiet) Changed?.Invoke();
+        if (!wasReceiving) Changed?.Invoke();
     }
 
     private async Task AcceptLoopAsync(CancellationToken ct)
