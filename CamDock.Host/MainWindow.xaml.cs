@@ -123,19 +123,19 @@ namespace CamDock.Host
             var dark = App.Current.IsDark;
             using (var bmp = LampIcons.LampBitmap(LampState.Live, dark, 32))
             {
-                var h = bmp.GetHicon();
-                Icon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(h, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
-                TrayIcon.DestroyIcon(h);   // the bitmap source holds its own copy
+                var hicon = bmp.GetHicon();
+                Icon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(hicon, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                TrayIcon.DestroyIcon(hicon);   // the bitmap source holds its own copy
             }
-            var h2 = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+            var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
             // There is no handle before OnSourceInitialized. A theme change before then only
             // updates the icon, and OnSourceInitialized applies the caption.
-            if (h2 == System.IntPtr.Zero) return;
+            if (hwnd == System.IntPtr.Zero) return;
             int on = dark ? 1 : 0;
-            DwmSetWindowAttribute(h2, DWMWA_USE_IMMERSIVE_DARK_MODE, ref on, 4);
+            DwmSetWindowAttribute(hwnd, DWMWA_USE_IMMERSIVE_DARK_MODE, ref on, 4);
             // DWM takes the colour as a COLORREF (0x00BBGGRR). 4 is the size of the int.
             int col = dark ? 0x131110 : 0xE7EBEC;
-            DwmSetWindowAttribute(h2, DWMWA_CAPTION_COLOR, ref col, 4);
+            DwmSetWindowAttribute(hwnd, DWMWA_CAPTION_COLOR, ref col, 4);
         }
     }
 }

@@ -59,16 +59,16 @@ public sealed class LinkConnection : IAsyncDisposable
             // ones go as two writes to skip the copy.
             if (payload.Length <= 64 * 1024)
             {
-                byte[] header = new byte[FrameCodec.HeaderSize + payload.Length];
-                FrameCodec.WriteHeader(header, channel, type, payload.Length);
-                payload.Span.CopyTo(header.AsSpan(FrameCodec.HeaderSize));
-                await _ssl.WriteAsync(header, ct).ConfigureAwait(false);
+                byte[] buf = new byte[FrameCodec.HeaderSize + payload.Length];
+                FrameCodec.WriteHeader(buf, channel, type, payload.Length);
+                payload.Span.CopyTo(buf.AsSpan(FrameCodec.HeaderSize));
+                await _ssl.WriteAsync(buf, ct).ConfigureAwait(false);
             }
             else
             {
-                byte[] h = new byte[FrameCodec.HeaderSize];
-                FrameCodec.WriteHeader(h, channel, type, payload.Length);
-                await _ssl.WriteAsync(h, ct).ConfigureAwait(false);
+                byte[] header = new byte[FrameCodec.HeaderSize];
+                FrameCodec.WriteHeader(header, channel, type, payload.Length);
+                await _ssl.WriteAsync(header, ct).ConfigureAwait(false);
                 await _ssl.WriteAsync(payload, ct).ConfigureAwait(false);
             }
             await _ssl.FlushAsync(ct).ConfigureAwait(false);

@@ -13,7 +13,7 @@ namespace PhoneLink.Core;
 /// </summary>
 public sealed class PhoneLinkHost : IAsyncDisposable
 {
-    private readonly PhoneLinkHostOptions _o;
+    private readonly PhoneLinkHostOptions _options;
     private TcpListener? _listener;
     private MdnsAdvertiser? _mdns;
     private PairingInvite? _invite;
@@ -26,11 +26,11 @@ public sealed class PhoneLinkHost : IAsyncDisposable
     private readonly CancellationTokenSource _cts = new();
     private readonly object _inviteGate = new();
 
-    public PhoneLinkHost(PhoneLinkHostOptions options) => _o = options;
+    public PhoneLinkHost(PhoneLinkHostOptions options) => _options = options;
 
-    public DeviceIdentity Identity => _o.Identity;
-    public PinStore Pins => _o.Pins;
-    public string PcName => _o.PcName;
+    public DeviceIdentity Identity => _options.Identity;
+    public PinStore Pins => _options.Pins;
+    public string PcName => _options.PcName;
     public int Port { get; private set; }
     public bool IsListening => _listener is not null;
     public bool IsAdvertising => _mdns?.IsRunning == true;
@@ -48,7 +48,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
     public event Action<PeerContext>? PeerDisconnected;
     public event Action<PairingInvite>? InviteChanged;
 
-    public string CapsCsv => string.Join(",", _o.Modules.Select(m => m.CapabilityId));
+    public string CapsCsv => string.Join(",", _options.Modules.Select(m => m.CapabilityId));
 
     /// <summary>
     /// Tries BasePort, BasePort+1, and so on up to PortCount ports, and keeps the first that binds.
@@ -57,13 +57,13 @@ public sealed class PhoneLinkHost : IAsyncDisposable
     public Task StartAsync()
     {
         Exception? lastError = null;
-        for (int i = 0; i < _o.PortCount; i++)
+        for (int i = 0; i < _options.PortCount; i++)
         {
-            int port = _o.BasePort + i;
+            int port = _options.BasePort + i;
             try
             {
                 TcpListener l;
-                if (_o.LoopbackOnly)
+                if (_options.LoopbackOnly)
                 {
                     l = new TcpListener(IPAddress.Loopback, port);
                 }
@@ -85,21 +85,21 @@ public sealed class PhoneLinkHost : IAsyncDisposable
             catch (SocketException ex) { lastError = ex; }
         }
         if (_listener is null)
-            throw new IOException($"No free port in {_o.BasePort}-{_o.BasePort + _o.PortCount - 1}", lastError);
+            throw new IOException($"No free port in {_options.BasePort}-{_options.BasePort + _options.PortCount - 1}", lastError);
 
-        PhoneLinkLog.Info($"Listening on {Port} as {_o.PcName} ({_o.Identity.ShortId}), caps={CapsCsv}");
+        PhoneLinkLog.Info($"Listening on {Port} as {_options.PcName} ({_options.Identity.ShortId}), caps={CapsCsv}");
 
         // An mDNS failure is only logged, so the host keeps serving phones that already know the
         // address.
-        if (_o.AdvertiseMdns)
+        if (_options.AdvertiseMdns)
         {
             try
             {
                 _mdns = new MdnsAdvertiser();
-                _mdns.Start(_o.PcName, Port, new Dictionary<string, string>
+                _mdns.Start(_options.PcName, Port, new Dictionary<string, string>
                 {
-                    ["id"] = _o.Identity.ShortId,
-                    ["name"] = _o.PcName,
+                    ["id"] = _options.Identity.ShortId,
+                    ["name"] = _options.PcName,
                     ["v"] = "1",
                     ["caps"] = CapsCsv,
                 });
@@ -148,10 +148,10 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         // from this machine.
         string host = ip?.ToString() ?? "127.0.0.1";
         _invite = new PairingInvite(
-            host, Port, _o.Identity.Fingerprint,
+            host, Port, _options.Identity.Fingerprint,
             Base64Url.Encode(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)),
-            _o.PcName,
-            DateTimeOffset.UtcNow + _o.InviteLifetime);
+            _options.PcName,
+            DateTimeOffset.UtcNow + _options.InviteLifetime);
         return _invite;
     }
 
@@ -184,7 +184,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
     {
         // Unpinning comes before disconnecting, so a data channel opened in between is refused by
         // the pin check.
-        _o.Pins.Unpin(fingerprint);
+        _options.Pins.Unpin(fingerprint);
         Disconnect(fingerprint);
     }
 
@@ -206,18 +206,18 @@ public sealed class PhoneLinkHost : IAsyncDisposable
     {
         var remote = tcp.Client.RemoteEndPoint;
         LinkConnection conn;
-        try { conn = await Tls.AcceptAsync(tcp, _o.Identity, ct).ConfigureAwait(false); }
+        try { conn = await Tls.AcceptAsync(tcp, _options.Identity, ct).ConfigureAwait(false); }
         catch (Exception ex) { PhoneLinkLog.Debug($"TLS failed from {remote}: {ex.GetType().Name} {ex.Message}"); return; }
 
         try
         {
             Frame? first;
-            using (var hctsFirst = CancellationTokenSource.CreateLinkedTokenSource(ct))
+            using (var firstCts = CancellationTokenSource.CreateLinkedTokenSource(ct))
             {
                 // An unauthenticated connection has 10 seconds to send its first frame, or it is
                 // dropped.
-                hctsFirst.CancelAfter(TimeSpan.FromSeconds(10));
-                first = await conn.ReadAsync(hctsFirst.Token).ConfigureAwait(false);
+                firstCts.CancelAfter(TimeSpan.FromSeconds(10));
+                first = await conn.ReadAsync(firstCts.Token).ConfigureAwait(false);
             }
             // Only a JSON frame on channel 0 decides the connection kind: "hello" for control,
             // "open" for a data channel.
@@ -260,18 +260,18 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         var pcNonce = PhoneLinkCrypto.NewNonce();
         // A pinned phone that says it is not paired gets pairing again, because the phone has lost
         // its side of the pin.
-        bool paired = _o.Pins.IsPinned(fp) && (!hello.TryGetProperty("paired", out var pe) || pe.ValueKind != JsonValueKind.False);
-        if (!paired && _o.Pins.IsPinned(fp))
+        bool paired = _options.Pins.IsPinned(fp) && (!hello.TryGetProperty("paired", out var pe) || pe.ValueKind != JsonValueKind.False);
+        if (!paired && _options.Pins.IsPinned(fp))
             PhoneLinkLog.Info("Phone forgot this PC; pairing again");
 
-        var caps = _o.Modules.ToDictionary(m => m.CapabilityId, m => m.ProtocolVersion);
+        var caps = _options.Modules.ToDictionary(m => m.CapabilityId, m => m.ProtocolVersion);
         // Extra caps never overwrite a module's own capability version.
-        foreach (var extra in _o.Modules.OfType<IPhoneLinkExtraCaps>().SelectMany(m => m.ExtraCaps))
+        foreach (var extra in _options.Modules.OfType<IPhoneLinkExtraCaps>().SelectMany(m => m.ExtraCaps))
             caps.TryAdd(extra.Key, extra.Value);
         await conn.SendJsonAsync(new
         {
             type = "hello", proto = 1,
-            pc = new { name = _o.PcName, id = _o.Identity.ShortId },
+            pc = new { name = _options.PcName, id = _options.Identity.ShortId },
             caps,
             nonce = Base64Url.Encode(pcNonce),
             paired,
@@ -285,7 +285,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         if (!paired)
         {
             // Channel binding: both sides see (pcCert, phoneCert, pcNonce, phoneNonce)
-            var sas = PhoneLinkCrypto.ComputeSas(_o.Identity.CertDer, conn.RemoteCertDer, pcNonce, phoneNonce);
+            var sas = PhoneLinkCrypto.ComputeSas(_options.Identity.CertDer, conn.RemoteCertDer, pcNonce, phoneNonce);
             if (!await RunPairingAsync(conn, peer, sas, linkCts.Token).ConfigureAwait(false))
             {
                 linkCts.Cancel(); // result already sent
@@ -294,7 +294,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         }
         else
         {
-            _o.Pins.Touch(fp, peer.Name);
+            _options.Pins.Touch(fp, peer.Name);
         }
 
         // A newer control connection from the same phone replaces the old one, which is
@@ -306,7 +306,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         try
         {
             PeerConnected?.Invoke(peer);
-            foreach (var m in _o.Modules.Where(m => peer.HasCap(m.CapabilityId)))
+            foreach (var m in _options.Modules.Where(m => peer.HasCap(m.CapabilityId)))
             {
                 try { await m.OnPeerConnectedAsync(peer, peer.Token).ConfigureAwait(false); }
                 catch (Exception ex) { PhoneLinkLog.Error(m.CapabilityId + ".OnPeerConnected", ex); }
@@ -332,7 +332,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
                 // The capability is the part before the first dot, so "clip.set" goes to the
                 // module "clip". A type with no dot, or a leading dot, is used whole.
                 string cap = dot > 0 ? t[..dot] : t;
-                if (_o.Modules.FirstOrDefault(x => x.CapabilityId == cap) is IPhoneLinkMessageHandler h)
+                if (_options.Modules.FirstOrDefault(x => x.CapabilityId == cap) is IPhoneLinkMessageHandler h)
                 {
                     try { await h.OnMessageAsync(peer, t, m, peer.Token).ConfigureAwait(false); }
                     catch (Exception ex) when (ex is not OperationCanceledException) { PhoneLinkLog.Error(cap + " message " + t, ex); }
@@ -347,7 +347,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
             // Removes the entry only if it is still this peer, so a replacement session registered
             // meanwhile stays.
             _peers.TryRemove(new KeyValuePair<string, PeerContext>(fp, peer));
-            foreach (var m in _o.Modules)
+            foreach (var m in _options.Modules)
             {
                 try { m.OnPeerDisconnected(peer); }
                 catch (Exception ex) { PhoneLinkLog.Error(m.CapabilityId + ".OnPeerDisconnected", ex); }
@@ -376,7 +376,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
                 catch (IOException) { }
             }
             if (outcome == PairingOutcome.Paired)
-                _o.Pins.Pin(new PinnedDevice { Fingerprint = peer.Id, Name = peer.Name, Model = peer.Model, App = peer.App });
+                _options.Pins.Pin(new PinnedDevice { Fingerprint = peer.Id, Name = peer.Name, Model = peer.Model, App = peer.App });
             PhoneLinkLog.Info($"Pairing {outcome} for {peer.Name}");
             PairingFinished?.Invoke(req);
             // Give the phone a moment to read the reply before the connection goes.
@@ -386,7 +386,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         }
 
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct, req.CancelToken);
-        cts.CancelAfter(_o.PairingTimeout);
+        cts.CancelAfter(_options.PairingTimeout);
         // This task ends on a PC cancel, the pairing timeout or shutdown, whichever comes first.
         Task stop = Task.Delay(Timeout.Infinite, cts.Token);
         try
@@ -444,7 +444,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         string? session = open.TryGetProperty("session", out var sv) && sv.ValueKind == JsonValueKind.String ? sv.GetString() : null;
 
         // Data channels are accepted only from pinned certificates. They never go through pairing.
-        if (!_o.Pins.IsPinned(fp)) { PhoneLinkLog.Warn($"open {ch} from unpinned peer refused"); return; }
+        if (!_options.Pins.IsPinned(fp)) { PhoneLinkLog.Warn($"open {ch} from unpinned peer refused"); return; }
 
         // The control connection may still be handshaking when a data channel races ahead.
         PeerContext? peer = null;
@@ -455,7 +455,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
 
         int dot = ch.IndexOf('.');
         string cap = dot > 0 ? ch[..dot] : ch;
-        var module = _o.Modules.FirstOrDefault(m => m.CapabilityId == cap);
+        var module = _options.Modules.FirstOrDefault(m => m.CapabilityId == cap);
         if (module is null) { PhoneLinkLog.Warn($"No module for channel {ch}"); return; }
 
         // "webcam.video" always uses stream 1. Otherwise the phone's "id" is used, or 2 when it is
