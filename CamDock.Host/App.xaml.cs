@@ -31,13 +31,12 @@ namespace CamDock.Host
             string? Arg(string n) { var i = Array.IndexOf(e.Args, n); return i < 0 || i + 1 >= e.Args.Length ? null : e.Args[i + 1]; }
             StartScreen = Arg("--screen") switch { "add" => AppScreen.AddCamera, "pair" => AppScreen.Pair, "live" => AppScreen.Live, "fix" => AppScreen.Fix, _ => null };
             ThemeOverride = Arg("--theme") switch { "dark" => true, "light" => false, _ => null };
-            var pi = Array.IndexOf(e.Args, "--profile");
             Service = new CamDockService
             {
                 LoopbackOnly = e.Args.Contains("--loopback"),
                 NoUsb = e.Args.Contains("--no-usb"),
                 UsbSerial = Arg("--usb-serial"),
-                ProfileDir = pi >= 0 && pi + 1 < e.Args.Length ? e.Args[pi + 1] : null,
+                ProfileDir = Arg("--profile"),
             };
 
             // The mutex name is session-local, so only one instance runs per user session. The
