@@ -31,7 +31,7 @@ public partial class FixView : UserControl
 
     private async Task CheckFirewallAsync()
     {
-        _firewallOk = await FirewallHelper.RuleExistsAsync("CamDock");
+        _firewallOk = await FirewallHelper.RuleExistsAsync(CamDockService.AppName);
         _firewallCheckedAt = DateTime.UtcNow;
         Refresh();
     }
@@ -145,7 +145,7 @@ public partial class FixView : UserControl
     {
         // If the process path can't be found, an empty path is passed to the rule helper.
         string exe = Environment.ProcessPath ?? "";
-        _firewallOk = await FirewallHelper.AddRuleElevatedAsync("CamDock", exe);
+        _firewallOk = await FirewallHelper.AddRuleElevatedAsync(CamDockService.AppName, exe);
         Refresh();
     }
 
