@@ -12,10 +12,10 @@ public sealed class DeviceIdentity : IDisposable
 {
     public X509Certificate2 Certificate { get; }
     public byte[] CertDer { get; }
-    /// <summary>Lower-case hex SHA-256 of the certificate DER — the pinned id.</summary>
+    /// <summary>Base64url SHA-256 of the certificate DER — the pinned id.</summary>
     public string Fingerprint { get; }
     /// <summary>
-    /// First 16 hex characters of the fingerprint, i.e. 64 bits of the SHA-256; only for display,
+    /// First 16 characters of the fingerprint, i.e. 96 bits of the SHA-256; only for display,
     /// pinning uses the full value.
     /// </summary>
     public string ShortId => Fingerprint[..16];
