@@ -28,7 +28,7 @@ public static class L
     public static string Format(string key, params object[] args) => string.Format(Culture, Get(key), args);
 }
 
-/// <summary>XAML: `{loc:Loc fv_Status}`.</summary>
+/// <summary>XAML: `{loc:Loc Fix_Title}`.</summary>
 [MarkupExtensionReturnType(typeof(string))]
 public sealed class LocExtension(string key) : MarkupExtension
 {
