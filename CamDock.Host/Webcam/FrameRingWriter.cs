@@ -121,7 +121,7 @@ public sealed partial class FrameRingWriter : IDisposable
                 byte* p = null; v.SafeMemoryMappedViewHandle.AcquirePointer(ref p);
                 // The pointer from AcquirePointer points at the start of the mapping, so the view
                 // offset is added to reach byte 0 of the requested range.
-                p += (long)v.PointerOffset;
+                p += v.PointerOffset;
                 // A section without the magic number in its first four bytes is released at once
                 // and the next name is tried, so a foreign or uninitialised section is never
                 // written to.
