@@ -63,7 +63,7 @@ public static class FirewallHelper
         // Rejects double quotes because the names are embedded inside quoted netsh arguments.
         if ((appName ?? "").Contains('"') || (exePath ?? "").Contains('"')) return false;
 
-        var innerCommands = BuildAddRuleCommands(appName!, exePath!, 47600, 10);
+        var innerCommands = BuildAddRuleCommands(appName!, exePath!);
         // Backtick and dollar are escaped so PowerShell passes the netsh arguments literally
         // instead of expanding them.
         var command = string.Join("\n", innerCommands.Select(c => "& netsh " + EscapeForPowerShell(c)));
